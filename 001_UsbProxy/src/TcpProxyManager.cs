@@ -255,15 +255,15 @@ public class TcpProxyManager
                 await outgoingClient.ConnectAsync(target.TargetHost, dynamicTargetPort, connectCts.Token);
 
                 Log.Info("TCP Proxy", $"TCP Tunnel established: Client {remoteEndPoint} -> Adapter {key.LocalAdapterIp}:{key.LocalPort} -> Target {target.TargetHost}:{dynamicTargetPort}");
-                // Port 443 reports through showDetached and other ports through showAttached. The
+                // Port 443 reports through tunnel443 and other ports through tunnel. The
                 // matching call after the tunnel ends passes false.
                 if(key.LocalPort == 443)
                 {
-                    ProxyUsbCtList.ConnectKon(target.TargetHost, remoteEndPoint.Address.ToString(), key.LocalAdapterIp.ToString(), showDetached: true);
+                    ProxyUsbCtList.ConnectKon(target.TargetHost, remoteEndPoint.Address.ToString(), key.LocalAdapterIp.ToString(), tunnel443: true);
                 }
                 else
                 {
-                    ProxyUsbCtList.ConnectKon(target.TargetHost, remoteEndPoint.Address.ToString(), key.LocalAdapterIp.ToString(), showAttached: true);
+                    ProxyUsbCtList.ConnectKon(target.TargetHost, remoteEndPoint.Address.ToString(), key.LocalAdapterIp.ToString(), tunnel: true);
                 }
                 NotifyStateChanged();
 
@@ -321,11 +321,11 @@ public class TcpProxyManager
                 Log.Info("TCP Proxy", $"TCP Tunnel detached for Adapter {key.LocalAdapterIp}:{key.LocalPort} -> Target {target.TargetHost}:{dynamicTargetPort}");
                 if(key.LocalPort == 443)
                 {
-                    ProxyUsbCtList.ConnectKon(target.TargetHost, remoteEndPoint.Address.ToString(), key.LocalAdapterIp.ToString(), showDetached: false);
+                    ProxyUsbCtList.ConnectKon(target.TargetHost, remoteEndPoint.Address.ToString(), key.LocalAdapterIp.ToString(), tunnel443: false);
                 }
                 else
                 {
-                    ProxyUsbCtList.ConnectKon(target.TargetHost, remoteEndPoint.Address.ToString(), key.LocalAdapterIp.ToString(), showAttached: false);
+                    ProxyUsbCtList.ConnectKon(target.TargetHost, remoteEndPoint.Address.ToString(), key.LocalAdapterIp.ToString(), tunnel: false);
                 }
                 NotifyStateChanged();
             }
