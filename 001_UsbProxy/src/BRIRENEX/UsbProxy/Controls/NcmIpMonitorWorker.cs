@@ -15,6 +15,7 @@ public class NcmIpMonitorWorker : BackgroundService
     private const int DiscoveryPort = 4742;
     private static readonly TimeSpan ScanInterval = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan AnswerWindow = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan IdleInterval = TimeSpan.FromMilliseconds(500);
 
     private readonly NcmIpMonitorWorkerlControl _control;
 
@@ -27,28 +28,29 @@ public class NcmIpMonitorWorker : BackgroundService
     {
         while (!stoppingToken.IsCancellationRequested)
         {
-            try
+            if (_control.State == NcmIpMonitorWorkerlControl.WorkerState.Running)
             {
-                if (_control.State == NcmIpMonitorWorkerlControl.WorkerState.Running)
+                try
                 {
                     // The control hands out a new token after every restart, so it is read anew on
                     // each pass.
                     using var scanCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, _control.WorkerToken);
                     await ScanAsync(scanCts.Token);
-                    await Task.Delay(ScanInterval, scanCts.Token);
                 }
-                else
+                catch (OperationCanceledException)
                 {
-                    await Task.Delay(500, stoppingToken);
                 }
+                catch (Exception ex)
+                {
+                    Log.Error("NCM Monitor", $"Scan failed: {ex.Message}");
+                }
+            }
+            try
+            {
+                await Task.Delay(_control.State == NcmIpMonitorWorkerlControl.WorkerState.Running ? ScanInterval : IdleInterval, stoppingToken);
             }
             catch (OperationCanceledException)
             {
-            }
-            catch (Exception ex)
-            {
-                Log.Error("NCM Monitor", $"Scan failed: {ex.Message}");
-                await Task.Delay(ScanInterval, stoppingToken).ContinueWith(_ => { });
             }
         }
     }
