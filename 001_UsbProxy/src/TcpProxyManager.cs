@@ -183,6 +183,7 @@ public class TcpProxyManager
                 // If a listener is already registered for this key, the new one is not used.
                 if (_activeListeners.TryAdd(key, listener))
                 {
+                    listener.Start();
                     // Kombiniere globalen Token (Proxy-Stop) und individuellen Target-Token
                     var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(globalCt, target.RouteCts.Token);
                     _ = RunListenerAsync(listener, key, linkedCts);
