@@ -56,7 +56,7 @@ namespace BRIRENEX.UsbProxy.Installer
                     response = await httpResponse.Content.ReadFromJsonAsync<GetAuthTokenResponse>();
                     if (response.Error != null)
                     {
-                        errorMessage = $"Fehler => {response.Error}: {response.Error.Errormessage}";
+                        errorMessage = $"Fehler => {response.Error.Errorcode}: {response.Error.Errormessage}";
                     }
                     else
                     {
@@ -98,7 +98,7 @@ namespace BRIRENEX.UsbProxy.Installer
                     response = await httpResponse.Content.ReadFromJsonAsync<WireGuardResponse>();
                     if (response.Error != null)
                     {
-                        errorMessage = $"Fehler => {response.Error}: {response.Error.Errormessage}";
+                        errorMessage = $"Fehler => {response.Error.Errorcode}: {response.Error.Errormessage}";
                     }
                     else if (response.WireGuard != null)
                     {
@@ -135,7 +135,7 @@ namespace BRIRENEX.UsbProxy.Installer
                     response = await httpResponse.Content.ReadFromJsonAsync<WireGuardResponse>();
                     if (response.Error != null)
                     {
-                        errorMessage = $"Fehler => {response.Error}: {response.Error.Errormessage}";
+                        errorMessage = $"Fehler => {response.Error.Errorcode}: {response.Error.Errormessage}";
                     }
                     else if (response.WireGuard != null)
                     {

@@ -8,7 +8,7 @@ namespace BRIRENEX.UsbProxy.Controls;
 /// activated and routed on port 443 and its adapter port, a removed one is deactivated and its
 /// route dropped, and a connected terminal gets the routes of its activated adapters.
 /// </summary>
-public class TcpProxyWorker : BackgroundService
+public class TcpProxyWorker : IHostedService
 {
     private readonly TcpProxyManager _manager;
 
@@ -17,26 +17,25 @@ public class TcpProxyWorker : BackgroundService
         _manager = manager;
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    /// <summary>
+    /// Wired before the host counts as started, so no terminal event after the start is missed.
+    /// </summary>
+    public Task StartAsync(CancellationToken cancellationToken)
     {
         NcmState.OnAdd += OnAdd;
         NcmState.OnRemove += OnRemove;
         NcmState.OnConnected += OnConnected;
         _manager.Start();
-        try
-        {
-            await Task.Delay(Timeout.Infinite, stoppingToken);
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        finally
-        {
-            NcmState.OnAdd -= OnAdd;
-            NcmState.OnRemove -= OnRemove;
-            NcmState.OnConnected -= OnConnected;
-            _manager.Stop();
-        }
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken)
+    {
+        NcmState.OnAdd -= OnAdd;
+        NcmState.OnRemove -= OnRemove;
+        NcmState.OnConnected -= OnConnected;
+        _manager.Stop();
+        return Task.CompletedTask;
     }
 
     private void OnAdd(string deviceName, string adapterIp)

@@ -7,7 +7,7 @@ namespace BRIRENEX.UsbProxy.Controls;
 /// Runs the UDP proxy and follows the same terminal events as the TCP worker: requests on the
 /// adapter's address and port go out through the terminal's NCM adapter to the terminal.
 /// </summary>
-public class UdpProxyWorker : BackgroundService
+public class UdpProxyWorker : IHostedService
 {
     private readonly UdpProxyManager _manager;
 
@@ -16,26 +16,25 @@ public class UdpProxyWorker : BackgroundService
         _manager = manager;
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    /// <summary>
+    /// Wired before the host counts as started, so no terminal event after the start is missed.
+    /// </summary>
+    public Task StartAsync(CancellationToken cancellationToken)
     {
         NcmState.OnAdd += OnAdd;
         NcmState.OnRemove += OnRemove;
         NcmState.OnConnected += OnConnected;
         _manager.Start();
-        try
-        {
-            await Task.Delay(Timeout.Infinite, stoppingToken);
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        finally
-        {
-            NcmState.OnAdd -= OnAdd;
-            NcmState.OnRemove -= OnRemove;
-            NcmState.OnConnected -= OnConnected;
-            _manager.Stop();
-        }
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken)
+    {
+        NcmState.OnAdd -= OnAdd;
+        NcmState.OnRemove -= OnRemove;
+        NcmState.OnConnected -= OnConnected;
+        _manager.Stop();
+        return Task.CompletedTask;
     }
 
     private void OnAdd(string deviceName, string adapterIp)

@@ -5,7 +5,7 @@ namespace BRIRENEX.UsbProxy.Controls;
 /// <summary>
 /// Marks every terminal disconnected when the NCM monitor is switched off.
 /// </summary>
-public class WorkerControlWorker : BackgroundService
+public class WorkerControlWorker : IHostedService
 {
     private readonly NcmIpMonitorWorkerlControl _control;
 
@@ -14,20 +14,16 @@ public class WorkerControlWorker : BackgroundService
         _control = control;
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    public Task StartAsync(CancellationToken cancellationToken)
     {
         _control.OnChange += OnControlChange;
-        try
-        {
-            await Task.Delay(Timeout.Infinite, stoppingToken);
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        finally
-        {
-            _control.OnChange -= OnControlChange;
-        }
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken)
+    {
+        _control.OnChange -= OnControlChange;
+        return Task.CompletedTask;
     }
 
     private void OnControlChange()
