@@ -139,7 +139,7 @@ public class ProxyPageTests : BunitContext
     [Fact]
     public async Task SwitchesTurnTheAdapterAndTheProxyOnAndOff()
     {
-        BackgroundService[] workers = { new TcpProxyWorker(tcp), new UdpProxyWorker(udp) };
+        IHostedService[] workers = { new TcpProxyWorker(tcp), new UdpProxyWorker(udp) };
         foreach (var worker in workers)
             await worker.StartAsync(CancellationToken.None);
         try
