@@ -70,7 +70,8 @@ public class NcmIpMonitorWorker : BackgroundService
             {
                 string name = answer.sicctTerminalname!;
                 answered.Add(name);
-                if (!ProxyUsbCtList.IsIn(name))
+                var known = ProxyUsbCtList.Get(name);
+                if (known == null)
                 {
                     ProxyUsbCtList.Add(new ProxyUsbCt
                     {
@@ -94,7 +95,7 @@ public class NcmIpMonitorWorker : BackgroundService
                     Log.Info("NCM Monitor", $"Card terminal {name} ({answer.ipAddress}) found on {adapter.Name}");
                     NcmState.OnKtFound(name);
                 }
-                else if (!ProxyUsbCtList.Get(name)!.Ncm.connected)
+                else if (!known.Ncm.connected)
                 {
                     ProxyUsbCtList.ConnectNcm(name);
                     Log.Info("NCM Monitor", $"Card terminal {name} connected on {adapter.Name}");
