@@ -8,7 +8,7 @@ public class CardTerminalListTests
     {
         var kt = Lab.Terminals[0];
         ProxyUsbCtList.Remove();
-        ProxyUsbCtList.Add(ProxyRouteTests.Entry(kt, new ProxyKon { adapter = "wg1", adapterDescription = "Tunnel", adapterIpAddress = "10.201.5.1", adapterPort = 4743, konIpAddress = "10.201.5.7", tunnel = true }));
+        ProxyUsbCtList.Add(kt.Entry(new ProxyKon { adapter = "wg1", adapterDescription = "Tunnel", adapterIpAddress = "10.201.5.1", adapterPort = 4743, konIpAddress = "10.201.5.7", tunnel = true }));
         ProxyUsbCtList.ActivateKon(kt.Name, "wg1");
 
         // Fetch is what the service runs at its start.

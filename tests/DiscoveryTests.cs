@@ -21,7 +21,7 @@ public class DiscoveryTests
         await monitor.StartAsync(default);
         try
         {
-            await Until(() => Lab.Terminals.All(t => ProxyUsbCtList.Get(t.Name)?.Ncm.connected == true));
+            await Lab.Until(() => Lab.Terminals.All(t => ProxyUsbCtList.Get(t.Name)?.Ncm.connected == true));
             foreach (var t in Lab.Terminals)
             {
                 var kt = ProxyUsbCtList.Get(t.Name)!;
@@ -32,10 +32,10 @@ public class DiscoveryTests
 
             var kt1 = ProxyUsbCtList.Get(Lab.Terminals[0].Name)!;
             Assert.Equal(0, Lab.Run(LabScript, ["stop", "1"]).ExitCode);
-            await Until(() => !kt1.Ncm.connected);
+            await Lab.Until(() => !kt1.Ncm.connected);
             Assert.True(ProxyUsbCtList.Get(Lab.Terminals[1].Name)!.Ncm.connected);
             Assert.Equal(0, Lab.Run(LabScript, ["start", "1"]).ExitCode);
-            await Until(() => kt1.Ncm.connected);
+            await Lab.Until(() => kt1.Ncm.connected);
             Assert.Equal(2, ProxyUsbCtList.Get().Count);
 
             control.StopWorker();
@@ -60,15 +60,5 @@ public class DiscoveryTests
 
         Assert.False(string.IsNullOrEmpty(status.error));
         Assert.Null(status.deviceName);
-    }
-
-    static async Task Until(Func<bool> condition, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
-            await Task.Delay(100);
-        }
     }
 }

@@ -26,17 +26,10 @@ public class HomePageTests : BunitContext
         // Added out of every sort order: names, MACs and the numeric IP order all differ, and the
         // numeric IP order is not the text order.
         ProxyUsbCtList.Remove();
-        ProxyUsbCtList.Add(Terminal("KT-Labor", "02:00:00:00:00:0B", "169.254.10.2", "ncm3", "169.254.10.1", true));
-        ProxyUsbCtList.Add(Terminal("KT-Empfang", "02:00:00:00:00:0F", "169.254.2.1", "ncm4", "169.254.9.1", false));
-        ProxyUsbCtList.Add(Terminal(Lab.Terminals[0].Name, Lab.Terminals[0].Mac, Lab.Terminals[0].Ip, Lab.Terminals[0].Adapter, Lab.Terminals[0].AdapterIp, true));
+        ProxyUsbCtList.Add(Lab.Entry("KT-Labor", "02:00:00:00:00:0B", "169.254.10.2", "ncm3", "169.254.10.1", true));
+        ProxyUsbCtList.Add(Lab.Entry("KT-Empfang", "02:00:00:00:00:0F", "169.254.2.1", "ncm4", "169.254.9.1", false));
+        ProxyUsbCtList.Add(Lab.Terminals[0].Entry());
     }
-
-    internal static ProxyUsbCt Terminal(string name, string mac, string ip, string adapter, string adapterIp, bool connected, params ProxyKon[] proxies) => new()
-    {
-        Ct = new() { deviceName = name, macAddress = mac, ipAddress = ip, port = 4742 },
-        Ncm = new() { adapter = adapter, adapterDescription = "NCM " + adapter, adapterIpAddress = adapterIp, adapterPort = 4742, connected = connected },
-        Proxy = proxies.ToList()
-    };
 
     private static string[] Names(IRenderedComponent<Home> cut) => cut.FindAll("tbody tr").Select(r => r.Children[0].TextContent).ToArray();
 

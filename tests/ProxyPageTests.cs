@@ -27,10 +27,10 @@ public class ProxyPageTests : BunitContext
         // Rows: KT-Labor on ncm1 (active, tunnel up) and without adapter, then the lab terminal
         // offered on the other terminal's NCM adapter.
         ProxyUsbCtList.Remove();
-        ProxyUsbCtList.Add(HomePageTests.Terminal("KT-Labor", "02:00:00:00:00:0B", "169.254.10.2", "ncm3", "169.254.10.1", true,
+        ProxyUsbCtList.Add(Lab.Entry("KT-Labor", "02:00:00:00:00:0B", "169.254.10.2", "ncm3", "169.254.10.1", true,
             new ProxyKon { adapter = Kt.Adapter, adapterDescription = "NCM " + Kt.Adapter, adapterIpAddress = Kt.AdapterIp, adapterPort = 4742, konIpAddress = "10.0.0.5", activated = true, tunnel = true },
             new ProxyKon { adapterDescription = "", adapterIpAddress = "" }));
-        ProxyUsbCtList.Add(HomePageTests.Terminal(Kt.Name, Kt.Mac, Kt.Ip, Kt.Adapter, Kt.AdapterIp, true,
+        ProxyUsbCtList.Add(Kt.Entry(
             new ProxyKon { adapter = Other.Adapter, adapterDescription = "NCM " + Other.Adapter, adapterIpAddress = Other.AdapterIp, adapterPort = 4742 }));
     }
 

@@ -5,7 +5,6 @@ using BRIRENEX.UsbProxy.Components.Pages;
 using BRIRENEX.UsbProxy.Controls;
 using BRIRENEX.UsbProxy.Services;
 using Bunit;
-using CtApi;
 using Microsoft.Extensions.DependencyInjection;
 using UsbProxy;
 using Xunit;
@@ -24,7 +23,7 @@ public class ProxyRouteTests
         using var wg = new WireGuardAdapter("wgtcp", "10.201.1.1");
         var proxy = new ProxyKon { adapter = "wgtcp", adapterIpAddress = "10.201.1.1", adapterPort = 4742 };
         ProxyUsbCtList.Remove();
-        ProxyUsbCtList.Add(Entry(Kt, proxy));
+        ProxyUsbCtList.Add(Kt.Entry(proxy));
         var manager = new TcpProxyManager();
         var worker = new TcpProxyWorker(manager);
         await worker.StartAsync(default);
@@ -46,7 +45,7 @@ public class ProxyRouteTests
                 page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody .green-dot")));
                 Assert.Contains("10.201.1.1</td>", page.Find("tbody tr").InnerHtml);
             }
-            await Until(() => !proxy.tunnel443);
+            await Lab.Until(() => !proxy.tunnel443);
             using (var tunnel = await Connect(wg.Ip, wg.Ip, 4742))
             {
                 Assert.Equal("pong", await Echo(tunnel, "pong"));
@@ -78,7 +77,7 @@ public class ProxyRouteTests
     {
         using var wg = new WireGuardAdapter("wgudp", "10.201.2.1");
         ProxyUsbCtList.Remove();
-        ProxyUsbCtList.Add(Entry(Kt, new ProxyKon { adapter = "wgudp", adapterIpAddress = "10.201.2.1", adapterPort = 4742 }));
+        ProxyUsbCtList.Add(Kt.Entry(new ProxyKon { adapter = "wgudp", adapterIpAddress = "10.201.2.1", adapterPort = 4742 }));
         var worker = new UdpProxyWorker(new UdpProxyManager());
         await worker.StartAsync(default);
         try
@@ -121,13 +120,13 @@ public class ProxyRouteTests
         await monitor.StartAsync(default);
         try
         {
-            await Until(() => ProxyUsbCtList.Get().Count == Lab.Terminals.Length);
+            await Lab.Until(() => ProxyUsbCtList.Get().Count == Lab.Terminals.Length);
             var routed = ProxyUsbCtList.Get().Where(k => k.Proxy.Any(p => p.adapter == "wgdef" && p.activated)).ToList();
             var terminal = Assert.Single(routed);
             Assert.Null(ProxyUsbCtList.Get().Single(k => k != terminal).Proxy.Single().adapter);
             using var tunnel = await Connect(wg.Ip, wg.Ip, 443);
             Assert.Equal("ping", await Echo(tunnel, "ping"));
-            await Until(() => terminal.Proxy[0].tunnel443);
+            await Lab.Until(() => terminal.Proxy[0].tunnel443);
         }
         finally
         {
@@ -143,7 +142,7 @@ public class ProxyRouteTests
         using var wg = new WireGuardAdapter("wgchg", "10.201.4.1");
         var proxy = new ProxyKon { adapter = "wgchg", adapterIpAddress = "10.201.4.1", adapterPort = 4742 };
         ProxyUsbCtList.Remove();
-        ProxyUsbCtList.Add(Entry(Kt, proxy));
+        ProxyUsbCtList.Add(Kt.Entry(proxy));
         var monitor = new AdapterMonitorWorker();
         await monitor.StartAsync(default);
         try
@@ -151,7 +150,7 @@ public class ProxyRouteTests
             await Task.Delay(1000);
             Lab.Run("ip", new[] { "addr", "flush", "dev", "wgchg" });
             Lab.Run("ip", new[] { "addr", "add", "10.201.4.9/24", "dev", "wgchg" });
-            await Until(() => proxy.adapterIpAddress == "10.201.4.9");
+            await Lab.Until(() => proxy.adapterIpAddress == "10.201.4.9");
             Assert.Equal("10.201.4.9", ProxyUsbCtList.Fetch().Single().Proxy.Single().adapterIpAddress);
         }
         finally
@@ -159,13 +158,6 @@ public class ProxyRouteTests
             await monitor.StopAsync(default);
         }
     }
-
-    internal static ProxyUsbCt Entry(Lab.Terminal kt, params ProxyKon[] proxies) => new()
-    {
-        Ct = new CTAPIDeviceStatus { deviceName = kt.Name, macAddress = kt.Mac, ipAddress = kt.Ip, port = 4742 },
-        Ncm = new NcmProperty { adapter = kt.Adapter, adapterDescription = kt.Adapter, adapterIpAddress = kt.AdapterIp, adapterPort = 4742, connected = true },
-        Proxy = proxies.ToList()
-    };
 
     static async Task<TcpClient> Connect(IPAddress from, IPAddress to, int port)
     {
@@ -188,16 +180,6 @@ public class ProxyRouteTests
         catch (IOException)
         {
             return "";
-        }
-    }
-
-    internal static async Task Until(Func<bool> condition, int timeoutMs = 15000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
-            await Task.Delay(100);
         }
     }
 
