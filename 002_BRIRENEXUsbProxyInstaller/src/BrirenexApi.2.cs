@@ -44,7 +44,7 @@ namespace BRIRENEX.UsbProxy.Installer
             string? errorMessage = null;
             GetAuthTokenResponse? response = null;
             var authValue = $"{benutzer}:{passwort}";
-            var encodedValue = Convert.ToBase64String(Encoding.ASCII.GetBytes(authValue));
+            var encodedValue = Convert.ToBase64String(Encoding.UTF8.GetBytes(authValue));
             // Default headers are shared, so each later call overwrites this header with its own
             // scheme.
             _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encodedValue);

@@ -376,11 +376,12 @@ namespace BRIRENEX.UsbProxy.Installer
                 RedirectStandardError = true
             };
             using Process process = Process.Start(procInfo)!;
-            // Blocks the calling thread until the child closes stdout. Standard error is only
-            // reported when the exit code is nonzero.
+            // Blocks the calling thread until the child closes stdout, while standard error is read
+            // alongside. Standard error is only reported when the exit code is nonzero.
+            Task<string> errorTask = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
             _Log.Log(output);
-            string error = process.StandardError.ReadToEnd();
+            string error = errorTask.Result;
             process.WaitForExit();
             if (process.ExitCode != 0)
                 throw new Exception($"Fehler (Exit Code {process.ExitCode}): {error}");
