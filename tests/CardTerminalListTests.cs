@@ -18,6 +18,12 @@ public class CardTerminalListTests
         var proxy = Assert.Single(reloaded.Proxy);
         Assert.Equal(("wg1", "Tunnel", "10.201.5.1", 4743, "10.201.5.7", true, false),
             (proxy.adapter, proxy.adapterDescription, proxy.adapterIpAddress, proxy.adapterPort, proxy.konIpAddress, proxy.activated, proxy.tunnel));
+
+        // A list file holding a null document loads as an empty list that takes terminals again.
+        File.WriteAllText(Path.Combine(environment.getStdDirectory(), "BRIRENEX.UsbProxy.list"), "null");
+        Assert.Empty(ProxyUsbCtList.Fetch());
+        ProxyUsbCtList.Add(kt.Entry());
+        Assert.Single(ProxyUsbCtList.Fetch());
     }
 
     [Fact]

@@ -1,6 +1,8 @@
+using System.Net;
 using Bunit;
 using BRIRENEX.UsbProxy.Components;
 using BRIRENEX.UsbProxy.Components.Pages;
+using BRIRENEX.UsbProxy.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using UsbProxy;
@@ -133,7 +135,8 @@ public class HomePageTests : BunitContext
         Assert.Empty(ProxyUsbCtList.Get());
         Assert.False(tcp.IsRunning);
         Assert.Equal(NcmIpMonitorWorkerlControl.WorkerState.Stopped, control.State);
-        cut.WaitForAssertion(() => Assert.Equal(NcmIpMonitorWorkerlControl.WorkerState.Running, control.State));
+        // The page starts the worker again one second after the reset.
+        cut.WaitForAssertion(() => Assert.Equal(NcmIpMonitorWorkerlControl.WorkerState.Running, control.State), TimeSpan.FromSeconds(5));
         Assert.Equal("Aktuell 0 gefundene Kartenterminals", cut.Find("h5").TextContent);
         Assert.Empty(cut.FindAll("tbody tr"));
     }
@@ -141,6 +144,16 @@ public class HomePageTests : BunitContext
     [Fact]
     public async Task DetailsDialogShowsAndStoresTheTerminalStatus()
     {
+        // A fourth terminal whose status, served on this namespace's loopback, has no card dates.
+        ProxyUsbCtList.Add(Lab.Entry("KT-Ohne-Karte", "02:00:00:00:00:0C", "127.0.0.1", "ncm5", "169.254.11.1", true));
+        using var server = new HttpListener();
+        server.Prefixes.Add("http://127.0.0.1:80/");
+        server.Start();
+        _ = server.GetContextAsync().ContinueWith(async t =>
+        {
+            await t.Result.Response.OutputStream.WriteAsync("{\"deviceName\":\"KT-Ohne-Karte\",\"smcktExpirationDateAUT\":\"\",\"smcktExpirationDateAUT2\":\"\"}"u8.ToArray());
+            t.Result.Response.Close();
+        });
         var cut = Render<Home>();
 
         // No dialog for an address without HTTP (the service's own side of ncm2). The clicks are
@@ -170,6 +183,26 @@ public class HomePageTests : BunitContext
         Assert.Equal(("020000000001", "1.20", DateTime.Today.AddYears(5).ToString("yyyyMMdd"), 4742), (stored.deviceSerialNumber, stored.fwVersion, stored.smcktExpirationDateAUT, stored.port));
         Button(cut, "Schließen").Click();
         Assert.Empty(cut.FindAll(".modal-overlay"));
+
+        // The next terminal's dialog shows none of the dates it lacks.
+        cut.FindAll("tbody tr")[3].Click();
+        await Button(cut, "Kartenterminal Details").ClickAsync(new());
+        shown = cut.FindAll(".modal-body tr").ToDictionary(r => r.Children[0].TextContent, r => r.Children[1].TextContent);
+        Assert.Equal(("KT-Ohne-Karte", "", ""), (shown["Gerätename"], shown["gSMC-KT Ablaufdatum RSA"], shown["gSMC-KT Ablaufdatum ECC"]));
+    }
+
+    [Fact]
+    public async Task LeftPagesNoLongerListenToChanges()
+    {
+        var home = Render<Home>().Instance;
+        var proxy = Render<Proxy>().Instance;
+
+        await DisposeComponentsAsync();
+
+        Assert.DoesNotContain(Lab.Subscribers(typeof(NcmState), null), s => s == home || s == proxy);
+        Assert.Empty(Lab.Subscribers(typeof(NcmIpMonitorWorkerlControl), control));
+        Assert.Empty(Lab.Subscribers(typeof(TcpProxyManager), tcp));
+        Assert.Empty(Lab.Subscribers(typeof(UdpProxyManager), udp));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Net;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
 using Xunit;
@@ -31,5 +32,27 @@ public class InstallerTests
         // Install makes folders only from folder entries, so each file's folder entry comes before it.
         foreach (var file in entries.Where(e => e.Contains('/') && !e.EndsWith('/')))
             Assert.InRange(entries.IndexOf(file[..(file.LastIndexOf('/') + 1)]), 0, entries.IndexOf(file) - 1);
+    }
+
+    [Fact]
+    public async Task ManagementServerGetsUmlautCredentialsUnchanged()
+    {
+        // A management server on this namespace's loopback that refuses the login it records.
+        using var server = new HttpListener();
+        server.Prefixes.Add("http://127.0.0.1:18506/");
+        server.Start();
+        var authorization = server.GetContextAsync().ContinueWith(t =>
+        {
+            var header = t.Result.Request.Headers["Authorization"];
+            t.Result.Response.StatusCode = 401;
+            t.Result.Response.Close();
+            return header;
+        });
+
+        var error = await new BRIRENEX.UsbProxy.Installer.BrirenexApi("http://127.0.0.1:18506").getAuthTokenAsync("Jürgen", "Schlüssel");
+
+        Assert.Equal("Unauthorized", error);
+        var credentials = (await authorization)!.Split(' ');
+        Assert.Equal(("Basic", "Jürgen:Schlüssel"), (credentials[0], System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(credentials[1]))));
     }
 }

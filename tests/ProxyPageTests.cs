@@ -25,13 +25,14 @@ public class ProxyPageTests : BunitContext
         Services.AddSingleton(udp);
         JSInterop.SetupVoid("navigator.clipboard.writeText", _ => true);
         // Rows: KT-Labor on ncm1 (active, tunnel up) and without adapter, then the lab terminal
-        // offered on the other terminal's NCM adapter.
+        // offered on the other terminal's NCM adapter. KT-Alt, stored without proxy list, has none.
         ProxyUsbCtList.Remove();
         ProxyUsbCtList.Add(Lab.Entry("KT-Labor", "02:00:00:00:00:0B", "169.254.10.2", "ncm3", "169.254.10.1", true,
             new ProxyKon { adapter = Kt.Adapter, adapterDescription = "NCM " + Kt.Adapter, adapterIpAddress = Kt.AdapterIp, adapterPort = 4742, konIpAddress = "10.0.0.5", activated = true, tunnel = true },
             new ProxyKon { adapterDescription = "", adapterIpAddress = "" }));
         ProxyUsbCtList.Add(Kt.Entry(
             new ProxyKon { adapter = Other.Adapter, adapterDescription = "NCM " + Other.Adapter, adapterIpAddress = Other.AdapterIp, adapterPort = 4742 }));
+        ProxyUsbCtList.Add(Lab.WithoutProxyList());
     }
 
     private static AngleSharp.Dom.IElement Button(IRenderedComponent<Proxy> cut, string text) => cut.FindAll("button").Single(b => b.TextContent.Trim() == text);
@@ -119,6 +120,22 @@ public class ProxyPageTests : BunitContext
     }
 
     [Fact]
+    public void DialogOffersNoAdapterWhenOtherTerminalsTakeEveryAdapter()
+    {
+        // Another terminal's BRIRENEX tunnels hold the address of every active adapter.
+        ProxyUsbCtList.Add(Lab.Entry("KT-Tunnel", "02:00:00:00:00:0D", "169.254.13.2", "ncm7", "169.254.13.1", true,
+            NetworkAdapter.GetActiveAdapters(null, null).Select(a => new ProxyKon { adapter = "BRIRENEX-" + a.Adapter, adapterIpAddress = a.IPAddress.ToString() }).ToArray()));
+        var cut = Render<Proxy>();
+
+        cut.FindAll("tbody tr")[2].Click();
+        Button(cut, "Verbindung").Click();
+
+        var select = cut.Find(".modal-body select");
+        Assert.Equal("kein", select.GetAttribute("value"));
+        Assert.Equal(new[] { "kein" }, select.Children.Select(o => o.GetAttribute("value")));
+    }
+
+    [Fact]
     public void CtrlClickEditsThePort()
     {
         var cut = Render<Proxy>();
@@ -158,9 +175,9 @@ public class ProxyPageTests : BunitContext
             Assert.True(proxy.activated);
             Assert.True(adapterSwitch().HasAttribute("checked"));
             // The worker routed the adapter's ports 443 and 4742 to the terminal.
-            var (adapterIp, ports, terminalIp) = Assert.Single(tcp.GetRoutes());
-            Assert.Equal((Other.AdapterIp, Kt.Ip), (adapterIp, terminalIp));
-            Assert.Equal(new[] { 443, 4742 }, ports.Order());
+            var route = Assert.Single(tcp.GetRoutes());
+            Assert.Equal((Other.AdapterIp, Kt.Ip), (route.LocalIpAddress, route.TargetHost));
+            Assert.Equal(new[] { 443, 4742 }, route.LocalPorts.Order());
 
             await adapterSwitch().ChangeAsync(false);
             Assert.False(proxy.activated);

@@ -113,6 +113,7 @@ public class ProxyRouteTests
         ProxyUsbCtList.ResetDefaultProxy();
         ProxyUsbCtList.AddDefaultProxy(new ProxyKon { adapter = "wgdef", adapterIpAddress = "10.201.3.1", adapterPort = 4742 });
         ProxyUsbCtList.Remove();
+        ProxyUsbCtList.Add(Lab.WithoutProxyList());
         var control = new NcmIpMonitorWorkerlControl();
         var monitor = new NcmIpMonitorWorker(control);
         var worker = new TcpProxyWorker(new TcpProxyManager());
@@ -120,10 +121,10 @@ public class ProxyRouteTests
         await monitor.StartAsync(default);
         try
         {
-            await Lab.Until(() => ProxyUsbCtList.Get().Count == Lab.Terminals.Length);
-            var routed = ProxyUsbCtList.Get().Where(k => k.Proxy.Any(p => p.adapter == "wgdef" && p.activated)).ToList();
-            var terminal = Assert.Single(routed);
-            Assert.Null(ProxyUsbCtList.Get().Single(k => k != terminal).Proxy.Single().adapter);
+            await Lab.Until(() => ProxyUsbCtList.Get().Count == Lab.Terminals.Length + 1);
+            var found = ProxyUsbCtList.Get().Where(k => k.Proxy != null).ToList();
+            var terminal = Assert.Single(found, k => k.Proxy.Any(p => p.adapter == "wgdef" && p.activated));
+            Assert.Null(found.Single(k => k != terminal).Proxy.Single().adapter);
             using var tunnel = await Connect(wg.Ip, wg.Ip, 443);
             Assert.Equal("ping", await Echo(tunnel, "ping"));
             await Lab.Until(() => terminal.Proxy[0].tunnel443);
@@ -143,6 +144,7 @@ public class ProxyRouteTests
         var proxy = new ProxyKon { adapter = "wgchg", adapterIpAddress = "10.201.4.1", adapterPort = 4742 };
         ProxyUsbCtList.Remove();
         ProxyUsbCtList.Add(Kt.Entry(proxy));
+        ProxyUsbCtList.Add(Lab.WithoutProxyList());
         var monitor = new AdapterMonitorWorker();
         await monitor.StartAsync(default);
         try
@@ -150,8 +152,10 @@ public class ProxyRouteTests
             await Task.Delay(1000);
             Lab.Run("ip", new[] { "addr", "flush", "dev", "wgchg" });
             Lab.Run("ip", new[] { "addr", "add", "10.201.4.9/24", "dev", "wgchg" });
-            await Lab.Until(() => proxy.adapterIpAddress == "10.201.4.9");
-            Assert.Equal("10.201.4.9", ProxyUsbCtList.Fetch().Single().Proxy.Single().adapterIpAddress);
+            // The list file is rewritten after the address changes in memory: read it once written.
+            await Lab.Until(() => File.ReadAllText(Path.Combine(environment.getStdDirectory(), "BRIRENEX.UsbProxy.list")).Contains("10.201.4.9"));
+            Assert.Equal("10.201.4.9", proxy.adapterIpAddress);
+            Assert.Equal("10.201.4.9", ProxyUsbCtList.Fetch().Single(k => k.Proxy != null).Proxy.Single().adapterIpAddress);
         }
         finally
         {

@@ -146,7 +146,7 @@ public class ProxyUsbCtList
         foreach (var ct in _kartenterminalListe)
         {
             // Rewrites the IP on every terminal that uses this adapter, not just one.
-            foreach (var proxy in ct.Proxy.Where(p => p.adapter == adapter).ToList())
+            foreach (var proxy in ct.Proxy?.Where(p => p.adapter == adapter).ToList() ?? new List<ProxyKon>())
             {
                 proxy.adapterIpAddress = adapterip;
             }
@@ -480,9 +480,9 @@ public class ProxyUsbCtList
             fs.Write(info, 0, info.Length);
             fs.Close();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            Log.Error("Card Terminal List", $"Store default proxy list failed: {ex.Message}");
         }
     }
 
@@ -491,7 +491,7 @@ public class ProxyUsbCtList
     /// </summary>
     public static void Store()
     {
-        // Any failure is swallowed. Memory keeps the change while the file keeps its old contents.
+        // Any failure is logged, not thrown. Memory keeps the change, the file does not.
         try
         {
             var path = environment.getStdDirectory();
@@ -506,9 +506,9 @@ public class ProxyUsbCtList
             fs.Write(info, 0, info.Length);
             fs.Close();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            Log.Error("Card Terminal List", $"Store card terminal list failed: {ex.Message}");
         }
     }
     /// <summary>
@@ -526,7 +526,7 @@ public class ProxyUsbCtList
             {
                 // One entry per terminal, true when that terminal already uses this default
                 // adapter. The first adapter used by none is handed out.
-                var p = _kartenterminalListe.Select(k => k.Proxy.Where(p => p.adapter == dproxy.adapter).Any()).ToList();
+                var p = _kartenterminalListe.Select(k => k.Proxy != null && k.Proxy.Where(p => p.adapter == dproxy.adapter).Any()).ToList();
                 if (!p.Contains(true))
                 {
                     defaultProxy.adapter = dproxy.adapter;
@@ -558,18 +558,19 @@ public class ProxyUsbCtList
 
             Log.Info("Card Terminal List", $"Fetch current default proxy list from {fileName}");
 
-            // Starts empty, so a missing file or a read or parse error leaves an empty list.
+            // Starts empty, so a missing file, a null document or a read or parse error leaves an
+            // empty list.
             _defaultproxies = new List<ProxyKon>();
             if (File.Exists(fileName))
             {
                 String jsonString = File.ReadAllText(fileName);
-                _defaultproxies = JsonSerializer.Deserialize<List<ProxyKon>>(jsonString);
+                _defaultproxies = JsonSerializer.Deserialize<List<ProxyKon>>(jsonString) ?? new List<ProxyKon>();
             }
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            Log.Error("Card Terminal List", $"Fetch default proxy list failed: {ex.Message}");
         }
         return _defaultproxies;
 
@@ -595,7 +596,7 @@ public class ProxyUsbCtList
             if (File.Exists(fileName))
             {
                 String jsonString = File.ReadAllText(fileName);
-                _kartenterminalListe = JsonSerializer.Deserialize<List<ProxyUsbCt>>(jsonString);
+                _kartenterminalListe = JsonSerializer.Deserialize<List<ProxyUsbCt>>(jsonString) ?? new List<ProxyUsbCt>();
 
                 // Connection and tunnel state are runtime-only. Every load starts all terminals
                 // disconnected with tunnels off, whatever was saved.
@@ -616,9 +617,9 @@ public class ProxyUsbCtList
 
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            Log.Error("Card Terminal List", $"Fetch card terminal list failed: {ex.Message}");
         }
         return _kartenterminalListe;
 

@@ -165,7 +165,7 @@ public class TcpProxyManager
         foreach(var group in groupedRoutes)
         {
             var ports = group.Select(g => g.Key.LocalPort).ToArray();
-            yield return (group.Key.LocalIp.ToString(), ports, group.Key.TargetHost);
+            yield return (group.Key.TargetHost, ports, group.Key.LocalIp.ToString());
         }
     }
 
@@ -211,6 +211,11 @@ public class TcpProxyManager
         catch (Exception ex)
         {
             Log.Error("TCP Proxy", $"Accept loop crashed on {key.LocalAdapterIp}:{key.LocalPort}: {ex.Message}");
+        }
+        finally
+        {
+            // Releases the registrations on the proxy's and the route's token sources.
+            linkedCts.Dispose();
         }
     }
 

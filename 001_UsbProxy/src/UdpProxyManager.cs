@@ -53,8 +53,9 @@ public class UdpProxyManager
     private void NotifyStateChanged() => OnChange?.Invoke();
 
     /// <summary>
-    /// IPAddress.Parse throws FormatException on a bad address before any state changes. A second
-    /// route on the same receive endpoint overwrites the first in _routes.
+    /// IPAddress.Parse throws FormatException on a bad address before any state changes. A second,
+    /// different route on the same receive endpoint replaces the first, which is removed with its
+    /// sockets.
     /// </summary>
     public void AddRoute(string receiveAdapterIp, int receiveAdapterPort, string sendAdapterIp, string targetHost, int targetPort, string? clientHost = null, int? clientPort = null)
     {
@@ -78,6 +79,8 @@ public class UdpProxyManager
         // _routes.
         lock (_lock)
         {
+            if (_routes.TryGetValue(receiveEndPoint, out var oldRoute) && oldRoute != route)
+                RemoveRoute(receiveAdapterIp, receiveAdapterPort);
             _routes[receiveEndPoint] = route;
             
             // Add to reverse lookup
@@ -284,11 +287,12 @@ public class UdpProxyManager
         var targetKey = new TargetListenKey(route.LocalSendAdapterIp, route.TargetEndPoint.Port);
         if (!_targetListeners.ContainsKey(targetKey))
         {
+            UdpClient? udpTargetClient = null;
             try
             {
                 // Bind socket to specific local adapter AND target port, restricting receive ONLY from this adapter
                 var targetListenEndPoint = new IPEndPoint(route.LocalSendAdapterIp, route.TargetEndPoint.Port);
-                var udpTargetClient = new UdpClient();
+                udpTargetClient = new UdpClient();
                 udpTargetClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
                 // Replies arrive on the send adapter at the target's port. Nothing reads the
                 // ephemeral sender socket.
@@ -306,6 +310,7 @@ public class UdpProxyManager
             }
             catch (Exception ex)
             {
+                udpTargetClient?.Dispose();
                 Log.Error("UDP Proxy", $"Failed to bind target receiver listener to {route.LocalSendAdapterIp}:{route.TargetEndPoint.Port}: {ex.Message}");
             }
         }

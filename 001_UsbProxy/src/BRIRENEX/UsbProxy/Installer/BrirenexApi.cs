@@ -98,9 +98,9 @@ namespace BRIRENEX.UsbProxy.Installer
 			string? errorMessage = null;
 			GetAuthTokenResponse? response = null;
 			string authInfo = benutzer + ":" + passwort;
-			// Basic credentials are "user:password" in Base64. Encoding.ASCII turns any non-ASCII
-			// character into '?'.
-			authInfo = Convert.ToBase64String(Encoding.ASCII.GetBytes(authInfo));
+			// Basic credentials are "user:password" in Base64 of its UTF-8 bytes, so umlauts pass
+			// unchanged.
+			authInfo = Convert.ToBase64String(Encoding.UTF8.GetBytes(authInfo));
 
 			this._client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authInfo);
 			try

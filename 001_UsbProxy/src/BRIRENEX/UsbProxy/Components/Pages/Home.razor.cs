@@ -17,7 +17,7 @@ namespace BRIRENEX.UsbProxy.Components.Pages;
 /// </summary>
 [Route("/")]
 public class Home
-    : ComponentBase
+    : ComponentBase, IDisposable
 {
     [Inject] private IJSRuntime JS { get; set; }
 
@@ -379,6 +379,7 @@ public class Home
             builder.OpenElement(199, "tr");
             builder.AddMarkupContent(200, "<th>gSMC-KT Ablaufdatum RSA</th>\r\n                        ");
             builder.OpenElement(201, "td");
+            dateAut = "";
             if (!string.IsNullOrEmpty(deviceStatus.smcktExpirationDateAUT))
             {
                 // The raw value is expected as "yyyyMMdd" and is shown as "dd.MM.yyyy", e.g.
@@ -393,6 +394,7 @@ public class Home
             builder.OpenElement(204, "tr");
             builder.AddMarkupContent(205, "<th>gSMC-KT Ablaufdatum ECC</th>\r\n                        ");
             builder.OpenElement(206, "td");
+            dateEcc = "";
             if (!string.IsNullOrEmpty(deviceStatus.smcktExpirationDateAUT2))
             {
                 dateEcc = DateTime.ParseExact(deviceStatus.smcktExpirationDateAUT2, "yyyyMMdd", CultureInfo.InvariantCulture).ToString("dd.MM.yyyy");
@@ -451,9 +453,15 @@ public class Home
         await base.OnInitializedAsync();
         fkts = ProxyUsbCtList.Get();
         // NcmState is used through its type name, and the page subscribes to it and to the worker
-        // control. Both call OnNCMChange, which reloads the whole list.
+        // control. Both call OnNCMChange, which reloads the whole list. Dispose unsubscribes both.
         NcmState.OnChange += OnNCMChange;
         WorkerControl.OnChange += OnNCMChange;
+    }
+
+    public void Dispose()
+    {
+        NcmState.OnChange -= OnNCMChange;
+        WorkerControl.OnChange -= OnNCMChange;
     }
 
     private void OnNCMChange()

@@ -15,7 +15,7 @@ namespace BRIRENEX.UsbProxy.Components.Pages;
 /// Keep numbers constant and unique per call site when editing.
 /// </summary>
 [Route("/Proxy")]
-public class Proxy : ComponentBase
+public class Proxy : ComponentBase, IDisposable
 {
     /// <summary>
     /// Active network adapters as (name, description, address). Item1 is the value the adapter
@@ -449,11 +449,19 @@ public class Proxy : ComponentBase
     {
         await base.OnInitializedAsync();
         // The same reload runs on every change event from the state and both proxy managers.
+        // Dispose unsubscribes all three.
         fkts = ProxyUsbCtList.Get();
         NcmState.OnChange += OnNCMChange;
         netAdapterList = global::UsbProxy.NetworkAdapter.GetActiveAdapters(null, null);
         tcpProxyManager.OnChange += OnNCMChange;
         udpProxyManager.OnChange += OnNCMChange;
+    }
+
+    public void Dispose()
+    {
+        NcmState.OnChange -= OnNCMChange;
+        tcpProxyManager.OnChange -= OnNCMChange;
+        udpProxyManager.OnChange -= OnNCMChange;
     }
 
     //----> Liste bei Änderungen neu laden <----
@@ -680,8 +688,8 @@ public class Proxy : ComponentBase
             List<string> addresslist = new();
             // Adapter IPs of adapters whose names contain "BRIRENEX" and that are used by other
             // terminals are passed to GetActiveAdapters, which builds the list offered in the
-            // dialog.
-            foreach (ProxyUsbCt fktadapter in fkts.Where(s => s != fktcurrent))
+            // dialog. Terminals without a proxy list use none.
+            foreach (ProxyUsbCt fktadapter in fkts.Where(s => s != fktcurrent && s.Proxy != null))
             {
                 foreach (ProxyKon netadapter in fktadapter.Proxy)
                 {
@@ -699,11 +707,12 @@ public class Proxy : ComponentBase
             netAdapter = new();
             foreach (ProxyKon adapter in fktcurrent.Proxy)
             {
-                if(netadapterchecklist.Contains(adapter.adapter))
+                // An entry stored without adapter keeps "kein", the dialog's "no adapter".
+                if(adapter.adapter == null || netadapterchecklist.Contains(adapter.adapter))
                 {
                     netAdapter.Add(new()
                     {
-                        adapter = adapter.adapter,
+                        adapter = adapter.adapter ?? "kein",
                         adapterDescription = adapter.adapterDescription,
                         adapterIpAddress = adapter.adapterIpAddress,
                         konIpAddress = adapter.konIpAddress,
@@ -713,13 +722,13 @@ public class Proxy : ComponentBase
                 else
                 {
                     // An adapter that is not in the current list is replaced by the first listed
-                    // adapter, keeping its connector address and activation. First() throws if no
-                    // adapter is listed.
+                    // adapter, keeping its connector address and activation. With no adapter
+                    // listed, it becomes "kein".
                     netAdapter.Add(new()
                     {
-                        adapter = netAdapterList.First().Item1,
-                        adapterDescription = netAdapterList.First().Item2,
-                        adapterIpAddress = netAdapterList.First().Item3.ToString(),
+                        adapter = netAdapterList.FirstOrDefault().Item1 ?? "kein",
+                        adapterDescription = netAdapterList.FirstOrDefault().Item2,
+                        adapterIpAddress = netAdapterList.FirstOrDefault().Item3?.ToString(),
                         konIpAddress = adapter.konIpAddress,
                         activated = adapter.activated
                     });
@@ -741,11 +750,11 @@ public class Proxy : ComponentBase
     {
         // Counts up from standardPort until no other terminal uses this adapter with that port.
         // Example: other terminals use 4742 and 4743 on the adapter, so the result is 4744. The
-        // terminal's own entries are ignored.
+        // terminal's own entries and terminals without a proxy list are ignored.
         int nextport = standardPort;
 
         while (fkts
-            .Where(d => d.Ct.deviceName != devicename)
+            .Where(d => d.Ct.deviceName != devicename && d.Proxy != null)
             .Select(p => p.Proxy.Where(a => a.adapter == adapter && a.adapterPort == nextport)
             .Any()).Where(p => p).Any())
         {
@@ -839,11 +848,11 @@ public class Proxy : ComponentBase
     /// </summary>
     private void addConnection()
     {
-        // A new entry defaults to the first listed adapter, which throws if no adapter is listed.
+        // A new entry defaults to the first listed adapter, or "kein" if no adapter is listed.
         // Its connector address starts as null.
         netAdapter.Add(new()
             {   
-                adapter = netAdapterList.Select(a => a.Item1).First()
+                adapter = netAdapterList.Select(a => a.Item1).FirstOrDefault() ?? "kein"
             });
     }
 
@@ -903,14 +912,15 @@ public class Proxy : ComponentBase
         // columns repeat on every line.
         cpydata += Environment.NewLine;
 
-        foreach (ProxyUsbCt fkt in fkts)
+        // Terminals without a proxy list have no rows, as in the table.
+        foreach (ProxyUsbCt fkt in fkts.Where(f => f.Proxy != null))
         {
             foreach (ProxyKon proxy in fkt.Proxy)
             {
                 cpydata += $"{fkt.Ct.deviceName};{fkt.Ct.ipAddress};{fkt.Ct.port};{proxy.adapter};{proxy.adapterDescription};{proxy.adapterIpAddress};{proxy.adapterPort};{proxy.konIpAddress};{(proxy.tunnel ? "Aktiv" : "Nicht aktiv")};{(proxy.activated ? "Aktiviert" : "Deaktiviert")}";
                 // Omits the line break after the final row. The check compares references with the
-                // last terminal and its last proxy.
-                if(fkt != fkts.Last() || proxy != fkt.Proxy.Last())
+                // last terminal that has a proxy list and its last proxy.
+                if(fkt != fkts.Last(f => f.Proxy != null) || proxy != fkt.Proxy.Last())
                 {
                     cpydata += Environment.NewLine;
                 }
