@@ -73,7 +73,7 @@ public class TcpProxyManager
         // An invalid address throws here, before the lock, so no route is touched.
         var adapterIp = IPAddress.Parse(localAdapterIp);
         // A null or empty port list falls back to ports 443 and 4742.
-        var ports = localPorts != null && localPorts.Length > 0 ? localPorts : new[] { 443, 4742 };
+        var ports = localPorts != null && localPorts.Length > 0 ? localPorts : new[] { 443, _standardKtPort };
         IPAddress? allowedClient = string.IsNullOrEmpty(allowedClientIp) ? null : IPAddress.Parse(allowedClientIp);
             
         lock (_lock)
@@ -178,7 +178,7 @@ public class TcpProxyManager
             {
                 // Bindet Socket explizit NUR an diese spezifische Ausleger-IP
                 var listener = new TcpListener(key.LocalAdapterIp, key.LocalPort);
-                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
                 // If a listener is already registered for this key, the new one is not used.
                 if (_activeListeners.TryAdd(key, listener))

@@ -293,7 +293,7 @@ public class UdpProxyManager
                 // Bind socket to specific local adapter AND target port, restricting receive ONLY from this adapter
                 var targetListenEndPoint = new IPEndPoint(route.LocalSendAdapterIp, route.TargetEndPoint.Port);
                 udpTargetClient = new UdpClient();
-                udpTargetClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                udpTargetClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 // Replies arrive on the send adapter at the target's port. Nothing reads the
                 // ephemeral sender socket.
                 udpTargetClient.Client.Bind(targetListenEndPoint);
