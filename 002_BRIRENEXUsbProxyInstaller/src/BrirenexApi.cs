@@ -20,7 +20,7 @@ namespace BRIRENEX.UsbProxy.Installer
 
         private string? _authToken;
 
-        public BrirenexApi(string tsmurl)
+        public BrirenexApi(string tmsurl)
         {
             // Manual means no client certificate is picked automatically; only certificates added
             // to the handler would be sent.
@@ -32,7 +32,7 @@ namespace BRIRENEX.UsbProxy.Installer
             _client = new HttpClient(handler);
             // Relative request paths resolve against this; without a trailing slash the last path
             // segment is replaced.
-            _client.BaseAddress = new Uri(tsmurl);
+            _client.BaseAddress = new Uri(tmsurl);
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace BRIRENEX.UsbProxy.Installer
                 {
                     // Status name and body are joined without a separator, e.g. "Unauthorized"
                     // followed directly by the body text.
-                    errorMessage = httpResponse.StatusCode.ToString() + httpResponse.Content.ReadAsStringAsync().Result; ;
+                    errorMessage = httpResponse.StatusCode.ToString() + httpResponse.Content.ReadAsStringAsync().Result;
                 }
             }
             catch (Exception e)
@@ -107,7 +107,7 @@ namespace BRIRENEX.UsbProxy.Installer
                 }
                 else
                 {
-                    errorMessage = httpResponse.StatusCode.ToString() + httpResponse.Content.ReadAsStringAsync().Result; ;
+                    errorMessage = httpResponse.StatusCode.ToString() + httpResponse.Content.ReadAsStringAsync().Result;
                 }
             }
             catch (Exception e)
@@ -126,7 +126,7 @@ namespace BRIRENEX.UsbProxy.Installer
             var parameterBuilder = new StringBuilder();
             parameterBuilder.Append("?Subnet=").Append(Uri.EscapeDataString(subnet));
             parameterBuilder.Append("&Count=").Append(count);
-            var url = $"WireGuardConfig{parameterBuilder?.ToString()}";
+            var url = $"WireGuardConfig{parameterBuilder}";
             try
             {
                 var httpResponse = await _client.GetAsync(url);
@@ -144,7 +144,7 @@ namespace BRIRENEX.UsbProxy.Installer
                 }
                 else
                 {
-                    errorMessage = httpResponse.StatusCode.ToString() + httpResponse.Content.ReadAsStringAsync().Result; ;
+                    errorMessage = httpResponse.StatusCode.ToString() + httpResponse.Content.ReadAsStringAsync().Result;
                 }
             }
             catch (Exception e)

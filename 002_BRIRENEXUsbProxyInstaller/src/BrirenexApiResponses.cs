@@ -25,7 +25,7 @@ namespace BRIRENEX.UsbProxy.Installer
     {
         public string Subnet { get; set; }
         /// <summary>
-        /// GetConfiFiles only requests configs from subnets where this is above zero.
+        /// GetConfigFiles only requests configs from subnets where this is above zero.
         /// </summary>
         public Int32 CountFreeConfigs { get; set; }
     }

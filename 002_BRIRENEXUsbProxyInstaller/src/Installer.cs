@@ -10,7 +10,6 @@ using System.Windows;
 
 namespace BRIRENEX.UsbProxy.Installer
 {
-    using BRIRENEX.UsbProxy.Installer;
     // Haupt-Logik für den Installer
 
     public class Installer
@@ -88,7 +87,7 @@ namespace BRIRENEX.UsbProxy.Installer
         /// Only the outcome of the last call is kept, so a failed subnet followed by a successful
         /// one yields null.
         /// </summary>
-        public async Task<string?> GetConfiFiles(string targetDirectory , int countOfConfigs, string brirenexUrl, string user, string password)
+        public async Task<string?> GetConfigFiles(string targetDirectory , int countOfConfigs, string brirenexUrl, string user, string password)
         {
             string? retVal = null;
             if (!Directory.Exists(targetDirectory))
@@ -128,32 +127,30 @@ namespace BRIRENEX.UsbProxy.Installer
                 if (errortext == null)
                 {
                     // Abfrage der WireGuard Subnetze anfragen
-                    (string? ErrorText, List<WireGuardSubnet>? obj) = await tmsapi.getWireGuardSubnets();
-                    errortext = ErrorText;
+                    (errortext, List<WireGuardSubnet>? wireGuardSubnets) = await tmsapi.getWireGuardSubnets();
                     retVal = errortext;
-                    if (errortext == null && obj != null)
+                    if (errortext == null && wireGuardSubnets != null)
                     {
                         int i = 1;
                         // Only subnets with free configs are used, in ascending Subnet string
                         // order, with one config requested per subnet.
-                        foreach (var subnet in obj.Where(wg => wg.CountFreeConfigs > 0).OrderBy(wg => wg.Subnet))
+                        foreach (var subnet in wireGuardSubnets.Where(wg => wg.CountFreeConfigs > 0).OrderBy(wg => wg.Subnet))
                         {
                             // WireGuard-Config bei BRIRENEX abfragen
-                            (string? ErrorText2, List<WireGuardConfig>? obj2) = await tmsapi.getWireGuardConfigs(subnet.Subnet, 1);
-                            errortext = ErrorText2;
+                            (errortext, List<WireGuardConfig>? wireGuardConfigs) = await tmsapi.getWireGuardConfigs(subnet.Subnet, 1);
                             retVal = errortext;
-                            if (errortext == null && obj2 != null)
+                            if (errortext == null && wireGuardConfigs != null)
                             {
                                 // The file is named after the server's config Name. A name that
                                 // resolves outside targetDirectory, or a config without File
                                 // content, is skipped without an error.
-                                if (obj2.Count > 0)
+                                if (wireGuardConfigs.Count > 0)
                                 {
                                     // Dateinamen erstellen
-                                    string fileName = System.IO.Path.Combine(targetDirectory, $"{obj2[0].Name}") + ".conf";
+                                    string fileName = System.IO.Path.Combine(targetDirectory, $"{wireGuardConfigs[0].Name}") + ".conf";
 
                                     // Inhalt der Konfigurationsdatei
-                                    string? wgconf = obj2[0].File;
+                                    string? wgconf = wireGuardConfigs[0].File;
 
                                     // Wenn die Konfigurationsdatei nicht leer ist,
                                     // dann speicher sie im angegebenen Verzeichnis
@@ -266,7 +263,7 @@ namespace BRIRENEX.UsbProxy.Installer
                 {
                     _Log.Log($"\nStarte WireGuard Installation für {countOfConfigs} Konfigurationen...");
 
-                    // Searched recursively, so .conf files from GetConfiFiles and any shipped in
+                    // Searched recursively, so .conf files from GetConfigFiles and any shipped in
                     // the ZIP are both candidates. The first countOfConfigs files in GetFiles
                     // order are used.
                     string[] confFiles = Directory.GetFiles(targetDirectory, "*.conf", SearchOption.AllDirectories);
@@ -410,10 +407,9 @@ namespace BRIRENEX.UsbProxy.Installer
                 process.WaitForExit();
 
                 // Prüft, ob der Regelname in der Ausgabe vorkommt und exitCode 0 ist
-                bool retVal = !output.Contains("Keine Regel entspricht den angegebenen Kriterien") && process.ExitCode == 0;
                 // A rule counts as present only when netsh exits with 0 and the output lacks its
                 // German "no rule matches" text.
-                return retVal;
+                return !output.Contains("Keine Regel entspricht den angegebenen Kriterien") && process.ExitCode == 0;
 
             }
         }

@@ -10,9 +10,6 @@ using System.Windows.Threading;
 
 namespace BRIRENEX.UsbProxy.Installer
 {
-    using BRIRENEX.UsbProxy.Installer;
-    using static System.Net.WebRequestMethods;
-
     public partial class MainWindow : Window
     {
         private TLog _Log;
@@ -71,7 +68,7 @@ namespace BRIRENEX.UsbProxy.Installer
                     {
                         // The check above also stops negative counts, which Prove lets through. A
                         // fetch error is shown but does not stop the actions below.
-                        string? errortext = await installer.GetConfiFiles(targetDir, countOfConfigs, tmsurl, user, password);
+                        string? errortext = await installer.GetConfigFiles(targetDir, countOfConfigs, tmsurl, user, password);
                         if (errortext != null)
                         {
                             MessageBox.Show("Fehler beim Abholen der Konfigurationsdateien:\n" + errortext, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -122,9 +119,8 @@ namespace BRIRENEX.UsbProxy.Installer
 
         private void BtnBrowseTarget_Click(object sender, RoutedEventArgs e)
         {
-            OpenFolderDialog openFolderDialog = new OpenFolderDialog();
-            openFolderDialog.Title = "Zielverzeichnis für die Installation auswählen";
-            OpenFolderDialog folderDialog = openFolderDialog;
+            OpenFolderDialog folderDialog = new OpenFolderDialog();
+            folderDialog.Title = "Zielverzeichnis für die Installation auswählen";
             if (folderDialog.ShowDialog() == true)
             {
                 TxtTargetPath.Text = folderDialog.FolderName;
