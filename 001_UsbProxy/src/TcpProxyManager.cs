@@ -176,7 +176,7 @@ public class TcpProxyManager
         {
             try
             {
-                // Bindet Socket explizit NUR an diese spezifische Ausleger-IP
+                // Bindet Socket explizit NUR an diese spezifische Adapter-IP
                 var listener = new TcpListener(key.LocalAdapterIp, key.LocalPort);
                 listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
@@ -225,7 +225,7 @@ public class TcpProxyManager
         {
             var remoteEndPoint = incomingClient.Client.RemoteEndPoint as IPEndPoint;
 
-            // WHITELIST-PRÜFUNG: Ist die Verbindung von der autorisierten Kraftprobe-IP?
+            // WHITELIST-PRÜFUNG: Ist die Verbindung von der autorisierten Client-IP?
             if (!_routes.TryGetValue(key, out var target) || target == null)
             {
                 Log.Info("TCP Proxy", $"Rejected: No route for adapter {key.LocalAdapterIp}:{key.LocalPort}");

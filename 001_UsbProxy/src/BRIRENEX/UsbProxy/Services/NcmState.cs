@@ -77,10 +77,10 @@ public static class NcmState
 		OnConnected?.Invoke(deviceName);
 	}
 
-	public static void OnKtDisconnected((string? devIp, System.Net.IPAddress? ktIp, System.Net.IPAddress? hostIp, string? mac)? ip = null)
+	public static void OnKtDisconnected((string? devIp, System.Net.IPAddress? ktIp, System.Net.IPAddress? hostIp, string? mac)? terminal = null)
 	{
 		OnChange?.Invoke();
-		OnDisconnected?.Invoke(ip);
+		OnDisconnected?.Invoke(terminal);
 	}
 
 	public static void OnKtAdd(string deviceName, string adapterip)
@@ -95,10 +95,10 @@ public static class NcmState
 		OnRemove?.Invoke(deviceName, adapterip);
 	}
 
-	public static void OnNetworkAdapterAdd((string adapter, string? adapterDescription, System.Net.IPAddress ip) ip)
+	public static void OnNetworkAdapterAdd((string adapter, string? adapterDescription, System.Net.IPAddress ip) networkAdapter)
 	{
 		OnChange?.Invoke();
-		OnAdapterAdd?.Invoke(ip);
+		OnAdapterAdd?.Invoke(networkAdapter);
 	}
 
 	public static void OnNetworkAdapterRemove(string adapter)

@@ -18,11 +18,11 @@ namespace BRIRENEX.UsbProxy.Components.Pages;
 public class Proxy : ComponentBase, IDisposable
 {
     /// <summary>
-    /// Active network adapters as (name, description, address). Item1 is the value the adapter
+    /// Active network adapters as (name, description, address). Adapter is the value the adapter
     /// select writes into ProxyKon.adapter. openConnection refreshes the list with another
     /// exclusion list.
     /// </summary>
-    private IEnumerable<(string, string, IPAddress)> netAdapterList;
+    private IEnumerable<(string Adapter, string Description, IPAddress IPAddress)> netAdapterList;
 
     private string? errorOutput;
 
@@ -334,11 +334,11 @@ public class Proxy : ComponentBase, IDisposable
             builder.AddAttribute(149, "value", "kein");
             builder.AddContent(150, "Kein Adpapter");
             builder.CloseElement();
-            foreach ((string, string, IPAddress) entry in netAdapterList)
+            foreach ((string Adapter, string Description, IPAddress IPAddress) entry in netAdapterList)
             {
                 builder.OpenElement(151, "option");
-                builder.AddAttribute(152, "value", entry.Item1);
-                builder.AddContent(153, entry.Item1);
+                builder.AddAttribute(152, "value", entry.Adapter);
+                builder.AddContent(153, entry.Adapter);
                 builder.CloseElement();
             }
             builder.CloseElement();
@@ -701,7 +701,7 @@ public class Proxy : ComponentBase, IDisposable
             }
             netAdapterList = global::UsbProxy.NetworkAdapter.GetActiveAdapters(null, addresslist);
 
-            var netadapterchecklist = netAdapterList.Select(a => a.Item1).ToList();
+            var netadapterchecklist = netAdapterList.Select(a => a.Adapter).ToList();
             // The dialog edits copies of the proxy entries, so closing without submitting leaves
             // fkts unchanged.
             netAdapter = new();
@@ -726,9 +726,9 @@ public class Proxy : ComponentBase, IDisposable
                     // listed, it becomes "kein".
                     netAdapter.Add(new()
                     {
-                        adapter = netAdapterList.FirstOrDefault().Item1 ?? "kein",
-                        adapterDescription = netAdapterList.FirstOrDefault().Item2,
-                        adapterIpAddress = netAdapterList.FirstOrDefault().Item3?.ToString(),
+                        adapter = netAdapterList.FirstOrDefault().Adapter ?? "kein",
+                        adapterDescription = netAdapterList.FirstOrDefault().Description,
+                        adapterIpAddress = netAdapterList.FirstOrDefault().IPAddress?.ToString(),
                         konIpAddress = adapter.konIpAddress,
                         activated = adapter.activated
                     });
@@ -809,9 +809,9 @@ public class Proxy : ComponentBase, IDisposable
                         bool active = proxy.activated;
                         // If the name is not found, this is the default tuple, and the IP becomes
                         // null through the ?. below.
-                        var ipaddress = netAdapterList.Where(n => n.Item1 == proxy.adapter).FirstOrDefault();
-                        proxy.adapterDescription = ipaddress.Item2;
-                        proxy.adapterIpAddress = ipaddress.Item3?.ToString();
+                        var listedAdapter = netAdapterList.Where(n => n.Adapter == proxy.adapter).FirstOrDefault();
+                        proxy.adapterDescription = listedAdapter.Description;
+                        proxy.adapterIpAddress = listedAdapter.IPAddress?.ToString();
                         // A new port is assigned on every submit, which replaces a port edited in
                         // the table.
                         proxy.adapterPort = getNextProxyPort(proxy.adapter, fktcurrent.Ct.deviceName);
@@ -852,7 +852,7 @@ public class Proxy : ComponentBase, IDisposable
         // Its connector address starts as null.
         netAdapter.Add(new()
             {   
-                adapter = netAdapterList.Select(a => a.Item1).FirstOrDefault() ?? "kein"
+                adapter = netAdapterList.Select(a => a.Adapter).FirstOrDefault() ?? "kein"
             });
     }
 
