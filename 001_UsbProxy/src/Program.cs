@@ -124,11 +124,9 @@ public class Program
                                 Console.WriteLine("Die Schnittstelle " + importName + " wurde importiert.");
                                 await Task.Delay(1000);
 
-                                var isActivated = await WireGuardManager.Activate(importName);
-
                                 // A non-null activation result is printed in place of the success
                                 // line, but the adapter is still recorded below.
-                                Ack = isActivated;
+                                Ack = await WireGuardManager.Activate(importName);
                                 Console.WriteLine(Ack ?? "Die Schnittstelle " + importName + " wurde aktiviert.");
                                 Console.WriteLine();
 
@@ -144,22 +142,22 @@ public class Program
                         if (adapternames.Count > 0)
                         {
                             await Task.Delay(1000);
-                            var lokalCT = UsbProxy.NetworkAdapter.GetActiveAdapters(adapternames, null);
-                            if (lokalCT.Count() > 0)
+                            var wireGuardAdapters = UsbProxy.NetworkAdapter.GetActiveAdapters(adapternames, null);
+                            if (wireGuardAdapters.Count() > 0)
                             {
                                 Console.WriteLine("Folgende WireGuard-Adapter werden gefunden:");
                                 // Both lists are cleared before adding, so the stored defaults
                                 // contain only the adapters found in this run.
                                 ProxyUsbCtList.ResetDefaultProxy();
                                 ProxyUsbCtList.Reset();
-                                foreach (var item in lokalCT)
+                                foreach (var item in wireGuardAdapters)
                                 {
                                     Console.WriteLine($"Adapter={item.Adapter}, Beschreibung={item.Description}, IP={item.IPAddress}");
 
                                     // Port 4742 matches the default port that ServicePackager
                                     // writes into announcements.
-                                    ProxyKon test = new ProxyKon() { adapter = item.Adapter, adapterDescription = item.Description, adapterIpAddress = item.IPAddress.ToString(), adapterPort = 4742 };
-                                    ProxyUsbCtList.AddDefaultProxy(test);
+                                    ProxyKon defaultProxy = new ProxyKon() { adapter = item.Adapter, adapterDescription = item.Description, adapterIpAddress = item.IPAddress.ToString(), adapterPort = 4742 };
+                                    ProxyUsbCtList.AddDefaultProxy(defaultProxy);
                                 }
                                 // Nothing is persisted when no adapter is found, and the earlier
                                 // reset then stays in memory only.

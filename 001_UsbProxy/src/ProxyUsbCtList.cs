@@ -76,7 +76,7 @@ public class ProxyUsbCtList
     /// Liste der KTs zum Auswählen
     /// </summary>
     /// <returns></returns>
-    public static List<(string, string)> GetSelectCardTeminals()
+    public static List<(string, string)> GetSelectCardTerminals()
     {
         // Pairs are (IP, device name) in current list order.
         return _kartenterminalListe.Select(k => (k.Ct.ipAddress, k.Ct.deviceName)).ToList();
@@ -185,9 +185,9 @@ public class ProxyUsbCtList
     {
         // Replaces only the first entry with this name. With no match nothing changes, but the
         // file is still written.
-        var existingCt = _kartenterminalListe.Where(k => k.Ct.deviceName == Ct.deviceName)
-                                           .Select(k => k.Ct = Ct)
-                                           .FirstOrDefault();
+        _kartenterminalListe.Where(k => k.Ct.deviceName == Ct.deviceName)
+                            .Select(k => k.Ct = Ct)
+                            .FirstOrDefault();
         Store();
         return _kartenterminalListe;
     }
@@ -272,9 +272,9 @@ public class ProxyUsbCtList
     {
         // Only the first matching entry changes, and the state is not saved. Fetch resets it to
         // false on load anyway.
-        var existingCt = _kartenterminalListe.Where(k => k.Ct.deviceName == deviceName)
-                                            .Select(k => k.Ncm.connected = true)
-                                            .FirstOrDefault();
+        _kartenterminalListe.Where(k => k.Ct.deviceName == deviceName)
+                            .Select(k => k.Ncm.connected = true)
+                            .FirstOrDefault();
 
     }
 
@@ -284,9 +284,9 @@ public class ProxyUsbCtList
     /// <param name="deviceName"></param>
     public static void DisconnectNcm(String deviceName)
     {
-        var existingCt = _kartenterminalListe.Where(k => k.Ct.deviceName == deviceName)
-                                            .Select(k => k.Ncm.connected = false)
-                                            .FirstOrDefault();
+        _kartenterminalListe.Where(k => k.Ct.deviceName == deviceName)
+                            .Select(k => k.Ncm.connected = false)
+                            .FirstOrDefault();
 
     }
 
@@ -328,14 +328,14 @@ public class ProxyUsbCtList
 
         // Null only when no entry has this device name. A matching entry without this adapter
         // throws InvalidOperationException from the inner First.
-        ProxyKon? a = _kartenterminalListe.Where(k => k.Ct.deviceName == deviceName)
+        ProxyKon? proxy = _kartenterminalListe.Where(k => k.Ct.deviceName == deviceName)
                                         .Select(p => p.Proxy
                                                       .Where(a => a.adapter == adapter)
                                                       .First())
                                         .FirstOrDefault();
-        if (a != null)
+        if (proxy != null)
         {
-            a.activated = true;
+            proxy.activated = true;
         }
         // Writes the file even when nothing changed.
         Store();
@@ -349,15 +349,15 @@ public class ProxyUsbCtList
     public static void DeactivateKon(String deviceName, String adapter)
     {
 
-        ProxyKon? a = _kartenterminalListe.Where(k => k.Ct.deviceName == deviceName)
+        ProxyKon? proxy = _kartenterminalListe.Where(k => k.Ct.deviceName == deviceName)
                                            .Select(p => p.Proxy
                                                          .Where(a => a.adapter == adapter)
                                                          .First())
                                            .FirstOrDefault();
 
-        if (a != null)
+        if (proxy != null)
         {
-            a.activated = false;
+            proxy.activated = false;
         }
         Store();
     }
@@ -526,8 +526,8 @@ public class ProxyUsbCtList
             {
                 // One entry per terminal, true when that terminal already uses this default
                 // adapter. The first adapter used by none is handed out.
-                var p = _kartenterminalListe.Select(k => k.Proxy != null && k.Proxy.Where(p => p.adapter == dproxy.adapter).Any()).ToList();
-                if (!p.Contains(true))
+                var inUse = _kartenterminalListe.Select(k => k.Proxy != null && k.Proxy.Where(p => p.adapter == dproxy.adapter).Any()).ToList();
+                if (!inUse.Contains(true))
                 {
                     defaultProxy.adapter = dproxy.adapter;
                     defaultProxy.adapterDescription = dproxy.adapterDescription;

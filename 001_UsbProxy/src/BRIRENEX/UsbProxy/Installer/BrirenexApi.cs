@@ -192,7 +192,7 @@ namespace BRIRENEX.UsbProxy.Installer
 				StringBuilder sb = new StringBuilder();
 				sb.Append($"?Subnet={Uri.EscapeDataString(subnet.subnet)}");
 				sb.Append($"&Count={subnet.count}");
-				var url = $"WireGuardConfig" + sb?.ToString();
+				var url = "WireGuardConfig" + sb;
 
 				try
 				{

@@ -38,7 +38,7 @@ public static class ServiceInstaller
             using var controller = new ServiceController(_serviceName);
             // Reading Status throws when no service with this name exists. Any exception,
             // including an access error, is reported as not installed.
-            var status = controller.Status; // Löst Ausnahme aus, wenn nicht vorhanden
+            _ = controller.Status; // Löst Ausnahme aus, wenn nicht vorhanden
             return true;
         }
         catch

@@ -469,11 +469,11 @@ public class Home
         // The events may be raised off the renderer's context. InvokeAsync moves the reload and
         // the re-render onto it, and StateHasChanged must not be called from another thread. The
         // returned task is discarded, so exceptions inside it are not observed here.
-        _ = InvokeAsync((() =>
+        _ = InvokeAsync(() =>
         {
             fkts = ProxyUsbCtList.Get();
             StateHasChanged();
-        }));
+        });
     }
 
     /// <summary>
@@ -547,10 +547,9 @@ public class Home
     {
         public int Compare(string a, string b)
         {
-            var result = a.Replace('/', '.').Split('.')
+            return a.Replace('/', '.').Split('.')
                 .Zip(b.Replace('/', '.').Split('.'), (x, y) => int.Parse(x).CompareTo(int.Parse(y)))
                 .FirstOrDefault(i => i != 0);
-            return result;
 
         }
     }
