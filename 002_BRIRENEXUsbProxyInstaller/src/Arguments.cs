@@ -24,7 +24,7 @@ namespace BRIRENEX.UsbProxy.Installer
                     // occurrence, so if a switch is given twice, both passes read the value after
                     // the first one.
                     int index = Args.IndexOf(arg);
-                    if ((index < Args.Length - 1))
+                    if (index < Args.Length - 1)
                     {
 
                         // A following token that starts with "--" is treated as the next switch,
@@ -55,7 +55,7 @@ namespace BRIRENEX.UsbProxy.Installer
                 else if (arg == "--countconfig")
                 {
                     int index = Args.IndexOf(arg);
-                    if ((index < Args.Length - 1))
+                    if (index < Args.Length - 1)
                     {
                         // The value is not checked for "--" here. On a failed parse, TryParse sets
                         // countconfig to 0 and the loop continues. A negative number passes, but
@@ -79,7 +79,7 @@ namespace BRIRENEX.UsbProxy.Installer
                 else if (arg == "--user")
                 {
                     int index = Args.IndexOf(arg);
-                    if ((index < Args.Length - 1))
+                    if (index < Args.Length - 1)
                     {
                         if (Args[index + 1].StartsWith("--"))
                         {
@@ -104,7 +104,7 @@ namespace BRIRENEX.UsbProxy.Installer
                 else if (arg == "--password")
                 {
                     int index = Args.IndexOf(arg);
-                    if ((index < Args.Length - 1))
+                    if (index < Args.Length - 1)
                     {
                         if(Args[index + 1].StartsWith("--"))
                         {
@@ -129,7 +129,7 @@ namespace BRIRENEX.UsbProxy.Installer
                 else if (arg == "--installdir")
                 {
                     int index = Args.IndexOf(arg);
-                    if ((index < Args.Length - 1))
+                    if (index < Args.Length - 1)
                     {
                         if(Args[index + 1].StartsWith("--"))
                         {
